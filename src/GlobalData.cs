@@ -517,6 +517,16 @@ namespace CallaRio
             }
         }
 
+        /// <summary>
+        /// 游戏库拉取结束（无论成功与否），CheckAutoLogin 等待它 / the catalogue pull has finished, whether or not it succeeded
+        /// </summary>
+        public bool IsUpdate { get; set; }
+
+        /// <summary>
+        /// 没有 Updater 进程在运行 / no "Updater" process is running
+        /// </summary>
+        public bool IsInstallationComplete => !ProcessMonitor.IsProcessRunning("Updater");
+
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>

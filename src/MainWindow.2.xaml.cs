@@ -20,8 +20,6 @@ using MemoryStream = System.IO.MemoryStream;
 using Point = System.Windows.Point;
 using VerticalAlignment = System.Windows.VerticalAlignment;
 using SystemColors = System.Windows.SystemColors;
-using ConnectionState = CallaRio.Models.ConnectionState;
-using CallaRio.Utils;
 
 namespace CallaRio
 {

@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using CallaRio.Managers;
 using CallaRio.Models;
 using Microsoft.Win32;
 using Newtonsoft.Json;

@@ -364,28 +364,6 @@ namespace CallaRio
                 var rechargeWindow = new RechargeWindow(this);
                 // 显示遮罩层
                 MaskLayer.Visibility = Visibility.Visible;
-                // 先定义处理函数
-                EventHandler<TcpClientHandler.RechargePriceConfig> priceConfigHandler = null;
-                // The handler is declared as null first so the lambda can unsubscribe itself. It
-                // handles a single price update.
-                priceConfigHandler = (rechargeSender, rechargeE) =>
-                {
-                    // 取消订阅
-                    TcpClientHandler.OnPriceConfigUpdated -= priceConfigHandler;
-                    
-                    if (rechargeE.error == 0 && rechargeE.list != null && rechargeE.list.Count > 0)
-                    {
-                        // The open RechargeWindow is looked up here because the handler may run
-                        // after this method has moved on. Only the first price config is used, and
-                        // an error or an empty list is ignored.
-                        var currentWindow = Application.Current.Windows.OfType<RechargeWindow>().FirstOrDefault();
-                        currentWindow?.UpdatePriceConfigs(rechargeE.list.First());
-                    }
-                };
-
-                // 订阅事件
-                TcpClientHandler.OnPriceConfigUpdated += priceConfigHandler;
-                
                 // 订阅关闭事件
                 rechargeWindow.Closed += (s, args) =>
                 {

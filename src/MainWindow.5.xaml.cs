@@ -55,6 +55,11 @@ namespace CallaRio
                 _apiGames = new List<Models.ApiGame>();
                 _filteredApiGames = new List<Models.ApiGame>();
             }
+            finally
+            {
+                // 游戏库拉取结束，CheckAutoLogin 继续 / the pull has ended, so CheckAutoLogin goes on
+                GlobalData.Instance.IsUpdate = true;
+            }
         }
 
         // 游戏列表滚轮事件处理

@@ -43,7 +43,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using System.Runtime.InteropServices;
 using System.Web;
 using Application = System.Windows.Application;
-using CallaRio.Utils;
 
 namespace CallaRio
 {
@@ -115,6 +114,14 @@ namespace CallaRio
             }
         }
 
+        // 游戏库拉取完成后：重新加载本地游戏库，再用保存的凭据自动登录
+        // once the catalogue is pulled: reload the local library, then log in with the saved credentials
+        private void GetGames()
+        {
+            LoadGames();
+            AutoLoginIfNeeded();
+        }
+
         // 未登录时使用保存的凭据自动登录
         private async void AutoLoginIfNeeded()
         {
@@ -141,136 +148,6 @@ namespace CallaRio
             {
                 // 忽略错误
             }
-        }
-
-        private void StartTimerButton_Click(object sender, RoutedEventArgs e)
-        {
-            MaskLayer.Visibility = Visibility.Visible;
-
-            RechargeWindow rechargeWindow = new RechargeWindow();
-            rechargeWindow.Owner = this;
-
-            // 创建TaskCompletionSource来等待价格配置完全更新
-            var tcs = new TaskCompletionSource<bool>();
-            bool priceConfigReceived = false;
-            bool gameListReceived = false;
-
-            // 定义获取价格配置的事件处理器
-            EventHandler<TcpClientHandler.RechargePriceConfig> priceConfigHandler = async (s, config) =>
-            {
-                await rechargeWindow.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    priceConfigReceived = true;
-                    // Both flags are only read and written inside dispatcher actions, so the two
-                    // handlers cannot race. The refresh runs when the second of the two events
-                    // arrives. Any later event of either kind runs it again, because both flags
-                    // stay true.
-                    if (priceConfigReceived && gameListReceived)
-                    {
-                        // 触发UI重新加载
-                        RefreshRechargeWindow();
-                    }
-                }));
-            };
-
-            // 定义获取游戏列表的事件处理器
-            EventHandler<List<TcpClientHandler.ExclusiveGameData>> gameListHandler = async (s, gameData) =>
-            {
-                await rechargeWindow.Dispatcher.BeginInvoke(new Action(() =>
-                {
-                    gameListReceived = true;
-                    if (priceConfigReceived && gameListReceived)
-                    {
-                        // 触发UI重新加载
-                        RefreshRechargeWindow();
-                    }
-                }));
-            };
-
-            // 刷新充值窗口的方法
-            async void RefreshRechargeWindow()
-            {
-                // 创建一个TaskCompletionSource来等待布局更新完成
-                var layoutUpdatedTcs = new TaskCompletionSource<bool>();
-                
-                // 添加布局更新完成的事件处理器
-                EventHandler layoutUpdatedHandler = null;
-                // LayoutUpdated fires on every layout pass. The handler detaches on its first call
-                // so that each wait completes once.
-                layoutUpdatedHandler = (s, args) => {
-                    rechargeWindow.LayoutUpdated -= layoutUpdatedHandler;
-                    layoutUpdatedTcs.TrySetResult(true);
-                };
-                rechargeWindow.LayoutUpdated += layoutUpdatedHandler;
-                
-                // 等待布局更新完成
-                await layoutUpdatedTcs.Task;
-                
-                // 找到游戏选择区域中的第一个RadioButton
-                var gameRadioButtons = RechargeWindow.FindVisualChildren<System.Windows.Controls.RadioButton>(rechargeWindow)
-                    .Where(rb => rb.GroupName == "GameSelection")
-                    .ToList();
-                
-                // 如果找到了，模拟用户点击第一个选项来触发完整逻辑
-                if (gameRadioButtons.Count > 0)
-                {
-                    // 设置第一个游戏选项为选中状态（这将触发Checked事件）
-                    gameRadioButtons[0].IsChecked = true;
-                
-                    // 再次等待布局更新，确保第一个游戏的服务器列表已经加载
-                    layoutUpdatedTcs = new TaskCompletionSource<bool>();
-                    // The handler removed itself after the last wait, so it is added again. It
-                    // reads the layoutUpdatedTcs variable, not the old instance, so this time it
-                    // completes the new source.
-                    rechargeWindow.LayoutUpdated += layoutUpdatedHandler;
-                    await layoutUpdatedTcs.Task;
-                    
-                    // 找到服务器选择区域中的第一个RadioButton
-                    var serverRadioButtons = RechargeWindow.FindVisualChildren<System.Windows.Controls.RadioButton>(rechargeWindow)
-                        .Where(rb => rb.GroupName == "ServerSelection")
-                        .ToList();
-                    
-                    if (serverRadioButtons.Count > 0)
-                    {
-                        // 设置第一个服务器选项为选中状态
-                        serverRadioButtons[0].IsChecked = true;
-
-                        // 等待服务器选择后的布局更新
-                        layoutUpdatedTcs = new TaskCompletionSource<bool>();
-                        rechargeWindow.LayoutUpdated += layoutUpdatedHandler;
-                        await layoutUpdatedTcs.Task;
-                        
-                        // 触发DefaultServerSelected逻辑，设置SelectedCard属性
-                        if (rechargeWindow.ExclusiveCards?.Count > 0)
-                        {
-                            rechargeWindow.SelectedCard = rechargeWindow.ExclusiveCards[0];
-                        }
-                    }
-                }
-                
-                // 更新TaskCompletionSource，表示所有更新完成
-                tcs.TrySetResult(true);
-            }
-
-            // 注册事件
-            TcpClientHandler.OnPriceConfigUpdated += priceConfigHandler;
-            TcpClientHandler.OnExclusiveGameDataReceived += gameListHandler;
-
-            // 确保在窗口关闭时取消事件订阅
-            rechargeWindow.Closed += (s, args) => {
-                TcpClientHandler.OnPriceConfigUpdated -= priceConfigHandler;
-                TcpClientHandler.OnExclusiveGameDataReceived -= gameListHandler;
-                // TrySetCanceled does nothing if the refresh already completed the source, so
-                // closing the window never throws here.
-                tcs.TrySetCanceled();
-            };
-            
-            // 在显示窗口前预先准备数据
-            TcpClientHandler.RequestRechargePriceConfig();
-            TcpClientHandler.RequestExclusiveGameData();
-
-            // 异步等待价格配置和游戏列表都已更新并显示窗口
-            _ = ShowRechargeWindowWhenReady(rechargeWindow, tcs);
         }
 
         // 价格配置更新后设置月度套餐选中状态
@@ -313,55 +190,6 @@ namespace CallaRio
                 // The mask is hidden here as well, whichever path closed the window.
                 MaskLayer.Visibility = Visibility.Collapsed;
             };
-        }
-        
-        // 异步等待价格配置和游戏列表都已更新后显示窗口
-        private async Task ShowRechargeWindowWhenReady(RechargeWindow rechargeWindow, TaskCompletionSource<bool> tcs)
-        {
-            try
-            {
-                // 等待价格配置和游戏列表都被更新，添加超时处理
-                var timeoutTask = Task.Delay(5000); // 5秒超时
-                var dataTask = tcs.Task;
-                
-                // The dialog opens either when the data is ready or after 5 seconds, whichever
-                // comes first. On timeout it shows whatever has loaded so far.
-                var completedTask = await Task.WhenAny(dataTask, timeoutTask);
-                
-                if (completedTask == dataTask)
-                {
-                    // 数据加载成功
-                    rechargeWindow.ShowDialog();
-                }
-                else
-                {
-                    // 超时，仍然显示窗口但可能需要刷新
-                    rechargeWindow.ShowDialog();
-                }
-            }
-            catch (TaskCanceledException)
-            {
-                // 如果任务被取消（窗口提前关闭），则不做任何处理
-            }
-            finally
-            {
-                // 对话框关闭时隐藏遮罩
-                MaskLayer.Visibility = Visibility.Collapsed;
-            }
-        }
-
-        // 滚动视图预览鼠标滚轮事件处理方法
-        private void ScrollViewer_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
-        {
-            if (sender is ScrollViewer scrollViewer)
-            {
-                // 计算滚动偏移量并设置新位置
-                double offset = e.Delta > 0 ? -54 : 54;
-                scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset + offset);
-                // Marking the event handled also stops the ScrollViewer's own wheel scrolling, so
-                // only this step applies.
-                e.Handled = true;  // 防止事件向上传播
-            }
         }
     }
 }

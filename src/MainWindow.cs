@@ -198,7 +198,7 @@ namespace CallaRio
                                 LoadGames();
 
                                 // 切换回主页面
-                                SwitchToPage(1);
+                                SwitchToPage(1, false);
                             }
                         }
                     }

@@ -91,7 +91,7 @@ namespace CallaRio
             try
             {
                 // 从GlobalData获取DNS代理设置，如果没有则默认开启
-                DnsProxyCheckBox.IsChecked = Models.GlobalData.Instance.DnsProxy;
+                DnsProxyCheckBox.IsChecked = GlobalData.Instance.DnsProxy;
             }
             catch (Exception)
             {
@@ -107,7 +107,7 @@ namespace CallaRio
             {
                 // Memory is updated before the file write, so the in-memory value changes even
                 // when writing the file fails.
-                Models.GlobalData.Instance.DnsProxy = enabled;
+                GlobalData.Instance.DnsProxy = enabled;
                 
                 // 保存到配置文件
                 dynamic config = Newtonsoft.Json.JsonConvert.DeserializeObject(ConfigManager.ReadGamesJson());
@@ -191,7 +191,7 @@ namespace CallaRio
         // 加载用户信息
         private void LoadUserInfo()
         {
-            var userInfo = Models.GlobalData.Instance.UserInfo;
+            var userInfo = GlobalData.Instance.UserInfo;
             // The subscription fields are strings; empty and "0" both mean not opened.
             // ExpiryTimeString is Unix seconds shown in local time.
             if (userInfo != null)
@@ -488,8 +488,8 @@ namespace CallaRio
                 ContactTextBox.Text = string.Empty;
                 
                 // 构造反馈数据
-                byte[] headBytes = !string.IsNullOrEmpty(Models.GlobalData.Instance.UserInfo?.PhoneNumber) 
-                    ? System.Text.Encoding.ASCII.GetBytes(Models.GlobalData.Instance.UserInfo.PhoneNumber) 
+                byte[] headBytes = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) 
+                    ? System.Text.Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) 
                     : null;
                 // Example: contact "abc", 其他问题, Wifi, "x" gives "abc@反馈类型：其他问题 网络类型：Wifi 问题描述：x";
                 // an empty contact leaves the string starting with "@".
@@ -636,7 +636,7 @@ namespace CallaRio
                 }
                 
                 // 验证用户是否已登录
-                var userInfo = Models.GlobalData.Instance.UserInfo;
+                var userInfo = GlobalData.Instance.UserInfo;
                 // Login is judged only by PhoneNumber being non-null; an empty number passes here,
                 // and headBytes is then null.
                 if (userInfo?.PhoneNumber == null)
@@ -653,8 +653,8 @@ namespace CallaRio
 
                 string hardData = AccelerateCore.GetHardwareInfo();
 
-                byte[] headBytes = !string.IsNullOrEmpty(Models.GlobalData.Instance.UserInfo?.PhoneNumber) 
-                    ? System.Text.Encoding.ASCII.GetBytes(Models.GlobalData.Instance.UserInfo.PhoneNumber) 
+                byte[] headBytes = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) 
+                    ? System.Text.Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) 
                     : null;
                 // Sent as "code@hardware info".
                 var signature = cdk + "@" + hardData;

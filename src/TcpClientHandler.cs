@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using System.Windows.Shapes;
-using CallaRio.Controls;
 using System.Windows.Media;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
