@@ -32,12 +32,7 @@ namespace CallaRio
                 string imagePath = ConfigManager.GetImagePath(imageUrl);
                 if (File.Exists(imagePath))
                 {
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.UriSource = new Uri(imagePath);
-                    bitmap.EndInit();
-                    GameImage.Source = bitmap;
+                    GameImage.Source = new BitmapImage(new Uri(imagePath));
                 }
             }
             catch (Exception ex)

@@ -71,6 +71,8 @@ namespace CallaRio
             
             // 加载DNS代理设置
             LoadDnsProxySetting();
+            // 加载最小化到托盘设置 / show the stored minimize-to-tray option
+            MinimizeToTrayCheckBox.IsChecked = GlobalData.Instance.MinimizeToTray;
             
             // 加载缩放设置
             Dispatcher.BeginInvoke(new Action(() => 
@@ -350,11 +352,13 @@ namespace CallaRio
         // 最小化到托盘复选框选中事件
         private void MinimizeToTrayCheckBox_Checked(object sender, RoutedEventArgs e)
         {
+            GlobalData.Instance.MinimizeToTray = true;
         }
 
         // 最小化到托盘复选框取消选中事件
         private void MinimizeToTrayCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
+            GlobalData.Instance.MinimizeToTray = false;
         }
 
         // 智能配置同步复选框选中事件
