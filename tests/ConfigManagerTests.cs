@@ -29,6 +29,15 @@ namespace CallaRio.Tests
         }
 
         [Fact]
+        public void SavedGameImageIsFoundAtItsImagePath()
+        {
+            var bytes = new byte[] { 1, 2, 3 };
+            ConfigManager.SaveGameImage("gamea.png", bytes);
+
+            Assert.Equal(bytes, File.ReadAllBytes(ConfigManager.GetImagePath("gamea.png")));
+        }
+
+        [Fact]
         public void NoFileGivesTheDefaultShape()
         {
             File.Delete(GamesJson);
