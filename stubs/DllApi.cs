@@ -143,16 +143,22 @@ namespace CallaRio
             _reconnectionTimer?.Dispose();
             _reconnectionTimer = new Timer(_ =>
             {
-                bool connected;
-                lock (_sendLock)
+                try
                 {
-                    connected = _client != null;
+                    bool connected;
+                    lock (_sendLock)
+                    {
+                        connected = _client != null;
+                    }
+                    if (!connected)
+                    {
+                        connected = Connect();
+                    }
+                    _reconnectionCallback(connected ? 1 : 0);
                 }
-                if (!connected)
+                catch (Exception ex)
                 {
-                    connected = Connect();
                 }
-                _reconnectionCallback(connected ? 1 : 0);
             }, null, intervalSeconds * 1000, intervalSeconds * 1000);
         }
 

@@ -28,13 +28,19 @@ namespace CallaRio.Models
             StopMonitoring();
             _timer = new Timer(_ =>
             {
-                var names = new[] { GlobalData.Instance.GameExe, GlobalData.Instance.GameExe2 }
-                    .Where(n => !string.IsNullOrWhiteSpace(n))
-                    .Select(n => Path.GetFileNameWithoutExtension(n.Trim()));
-                var found = names.Where(n => Process.GetProcessesByName(n).Length > 0).ToList();
-                if (found.Count > 0)
+                try
                 {
-                    onProcesses(found);
+                    var names = new[] { GlobalData.Instance.GameExe, GlobalData.Instance.GameExe2 }
+                        .Where(n => !string.IsNullOrWhiteSpace(n))
+                        .Select(n => Path.GetFileNameWithoutExtension(n.Trim()));
+                    var found = names.Where(n => Process.GetProcessesByName(n).Length > 0).ToList();
+                    if (found.Count > 0)
+                    {
+                        onProcesses(found);
+                    }
+                }
+                catch (Exception ex)
+                {
                 }
             }, null, 0, IntervalMs);
         }
