@@ -87,7 +87,8 @@ namespace CallaRio
             {
                 return NetworkInterface.GetAllNetworkInterfaces()
                     .Where(n => n.OperationalStatus == OperationalStatus.Up)
-                    .Sum(n => n.GetIPv4Statistics().BytesReceived + n.GetIPv4Statistics().BytesSent);
+                    .Select(n => n.GetIPv4Statistics())
+                    .Sum(s => s.BytesReceived + s.BytesSent);
             }
             catch (Exception ex)
             {

@@ -53,8 +53,7 @@ namespace CallaRio
                 {
                     // 读到请求头结束 / read up to the end of the request head
                     var reader = new StreamReader(stream, Encoding.ASCII);
-                    string line;
-                    while (!string.IsNullOrEmpty(line = reader.ReadLine()))
+                    while (!string.IsNullOrEmpty(reader.ReadLine()))
                     {
                     }
                     byte[] body = Encoding.UTF8.GetBytes(GlobalData.Instance.GamePacTxt ?? "");
