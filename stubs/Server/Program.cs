@@ -132,10 +132,10 @@ namespace CallaRio.StandInServer
                     }
                     return protocol == 2001 ? Reply(20011, "") : Reply();
                 }
-                case (2001, 2): // 注册 "phone@password#code$hw*hw"
+                case (2001, 2): // 注册 "phone@password#code$hw*hw"；密码后的部分从右边取 / what follows the password is taken from the right
                 {
                     var (phone, rest) = Split(text, '@');
-                    var (password, codePart) = Split(rest, '#');
+                    var (password, codePart) = Split(rest, '#', true);
                     var (code, _) = Split(codePart, '$');
                     if (Accounts.ContainsKey(phone))
                     {
@@ -147,7 +147,7 @@ namespace CallaRio.StandInServer
                     }
                     Accounts[phone] = new Account { Phone = phone, Password = password };
                     SmsCodes.TryRemove(phone, out _);
-                    return Reply();
+                    return Reply(2001, UserJson(Accounts[phone])); // 注册即登录 / a new account is logged in
                 }
                 case (2001, 3): // 短信验证码：无法发短信，打印在控制台 / SMS code: printed here, no SMS can be sent
                 {
@@ -159,7 +159,7 @@ namespace CallaRio.StandInServer
                 case (2001, 4): // 重置密码 "phone@newPassword#code"
                 {
                     var (phone, rest) = Split(text, '@');
-                    var (password, code) = Split(rest, '#');
+                    var (password, code) = Split(rest, '#', true);
                     if (Accounts.TryGetValue(phone, out var account) && SmsCodes.TryGetValue(phone, out var issued) && issued == code)
                     {
                         account.Password = password;
@@ -226,9 +226,9 @@ namespace CallaRio.StandInServer
             return new JArray((servers?.Properties() ?? Enumerable.Empty<JProperty>()).Select(p => new JObject { ["game_qu"] = p.Name }));
         }
 
-        private static (string, string) Split(string text, char separator)
+        private static (string, string) Split(string text, char separator, bool fromRight = false)
         {
-            int at = text.IndexOf(separator);
+            int at = fromRight ? text.LastIndexOf(separator) : text.IndexOf(separator);
             return at < 0 ? (text, "") : (text.Substring(0, at), text.Substring(at + 1));
         }
 
