@@ -32,7 +32,13 @@ namespace CallaRio
                 string imagePath = ConfigManager.GetImagePath(imageUrl);
                 if (File.Exists(imagePath))
                 {
-                    GameImage.Source = new BitmapImage(new Uri(imagePath));
+                    // 读入内存后释放文件 / read into memory so the file is not held open
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.UriSource = new Uri(imagePath);
+                    bitmap.EndInit();
+                    GameImage.Source = bitmap;
                 }
             }
             catch (Exception ex)

@@ -529,6 +529,11 @@ namespace CallaRio
                 // nothing.
                 _currentApiPage++;
             }
+            else if (skip == 0)
+            {
+                // 第一页没有游戏时清空列表 / a first page with no games empties the list
+                ApiGamesList.ItemsSource = null;
+            }
 
             _isLoadingMore = false;
         }

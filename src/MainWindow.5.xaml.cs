@@ -143,7 +143,7 @@ namespace CallaRio
             if (_apiGames == null) return;
 
             // 基于当前分类和搜索关键字过滤
-            if (!string.IsNullOrWhiteSpace(SearchText))
+            if (!string.IsNullOrWhiteSpace(SearchText) && SearchText != "搜索游戏...")
             {
                 // 有搜索关键字时，同时应用分类和关键字过滤
                 string searchQuery = SearchText.ToLower();
@@ -233,8 +233,8 @@ namespace CallaRio
         // 执行搜索操作
         private void PerformSearch()
         {
-            // A blank or whitespace-only search falls back to the plain category filter.
-            if (string.IsNullOrWhiteSpace(SearchText))
+            // A blank or whitespace-only search, or the box's placeholder, falls back to the plain category filter.
+            if (string.IsNullOrWhiteSpace(SearchText) || SearchText == "搜索游戏...")
             {
                 FilterGamesByCategory();
                 return;
