@@ -114,12 +114,10 @@ namespace CallaRio
             }
         }
 
-        // 游戏库拉取完成后：重新加载本地游戏库，再用保存的凭据自动登录
-        // once the catalogue is pulled: reload the local library, then log in with the saved credentials
+        // 游戏库拉取完成后重新加载本地游戏库 / once the catalogue is pulled: reload the local library
         private void GetGames()
         {
             LoadGames();
-            AutoLoginIfNeeded();
         }
 
         // 未登录时使用保存的凭据自动登录

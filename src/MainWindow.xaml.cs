@@ -192,6 +192,8 @@ namespace CallaRio
                 }
                 GetGames();
             }
+            // 安装版与开发目录都在此用保存的凭据自动登录一次 / an installed copy and a build folder alike log in once here with the saved credentials
+            AutoLoginIfNeeded();
         }
 
 
