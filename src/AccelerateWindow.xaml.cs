@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -27,23 +25,8 @@ namespace CallaRio
             UIScaleManager.Instance.RegisterWindow(this);
             _gameName = gameName;
             GameTitle.Text = gameName;
-            try
-            {
-                string imagePath = ConfigManager.GetImagePath(imageUrl);
-                if (File.Exists(imagePath))
-                {
-                    // 读入内存后释放文件 / read into memory so the file is not held open
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.UriSource = new Uri(imagePath);
-                    bitmap.EndInit();
-                    GameImage.Source = bitmap;
-                }
-            }
-            catch (Exception ex)
-            {
-            }
+            // 与游戏卡片同样读入内存，不占用文件 / read into memory as the game cards are, so the file is not held open
+            GameImage.Source = MainWindow.LoadGameImage(imageUrl);
 
             CurrentInstance = this;
             Closed += (s, e) =>

@@ -56,7 +56,7 @@ namespace CallaRio
             }
         }
 
-        private BitmapImage LoadGameImage(string relativeImagePath)
+        internal static BitmapImage LoadGameImage(string relativeImagePath)
         {
             try
             {
