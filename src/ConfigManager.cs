@@ -19,7 +19,9 @@ namespace CallaRio
 
         public static string ReadGamesJson()
         {
-            return File.Exists(GamesJsonPath) ? File.ReadAllText(GamesJsonPath) : DefaultGamesJson;
+            // 空文件与没有文件一样 / a blank file counts as no file
+            string json = File.Exists(GamesJsonPath) ? File.ReadAllText(GamesJsonPath) : "";
+            return string.IsNullOrWhiteSpace(json) ? DefaultGamesJson : json;
         }
 
         public static void WriteGamesJson(string json)

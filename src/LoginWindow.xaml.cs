@@ -19,8 +19,8 @@ namespace CallaRio
     public partial class LoginWindow : Window, INotifyPropertyChanged
     {
         /// <summary>
-        /// Static, and set by each new constructor, so TriggerLoginSuccess always acts on the most
-        /// recently created LoginWindow.
+        /// Static, set by each new constructor and cleared when that window closes, so
+        /// TriggerLoginSuccess acts only on the most recently created LoginWindow while it is open.
         /// </summary>
         private static LoginWindow _currentInstance;
         private string _hardwareInfo;  // 添加字段存储硬件信息
@@ -54,6 +54,8 @@ namespace CallaRio
 
         private readonly HttpClient _httpClient;
         private static DispatcherTimer _countdownTimer;
+        // 关闭时从静态事件退订 / unsubscribed from the static event on close
+        private readonly Action<string> _passwordErrorHandler;
 
         public LoginWindow()
         {
@@ -81,7 +83,7 @@ namespace CallaRio
             }
             
             // 订阅密码错误事件
-            TcpClientHandler.OnPasswordError += (errorMessage) =>
+            _passwordErrorHandler = (errorMessage) =>
             {
                 // The event may be raised off the UI thread, so the text is set through the
                 // dispatcher.
@@ -90,6 +92,7 @@ namespace CallaRio
                     LoginErrorMessage.Text = errorMessage;
                 });
             };
+            TcpClientHandler.OnPasswordError += _passwordErrorHandler;
             
             // 添加窗口关闭事件处理
             this.Closed += LoginWindow_Closed;
@@ -160,6 +163,12 @@ namespace CallaRio
         private void LoginWindow_Closed(object sender, EventArgs e)
         {
             (Owner as MainWindow)?.HideMaskLayer();
+            TcpClientHandler.OnPasswordError -= _passwordErrorHandler;
+            // 关闭的窗口不再接收登录成功 / a closed window no longer takes the login success
+            if (_currentInstance == this)
+            {
+                _currentInstance = null;
+            }
         }
 
         // 添加静态方法用于触发登录成功
@@ -201,12 +210,14 @@ namespace CallaRio
                 // 只需要更新当前实例即可
                 if (_currentInstance != null)
                 {
-                    _currentInstance.DialogResult = true;
+                    var window = _currentInstance;
                     
                     // 使用动画关闭窗口
-                    var storyboard = (Storyboard)_currentInstance.FindResource("WindowCloseAnimation");
-                    storyboard.Completed += (s, _) => _currentInstance.Close();
-                    storyboard.Begin(_currentInstance);
+                    // Setting DialogResult closes the window, so it is set once the fade completes,
+                    // as CloseButton_Click does.
+                    var storyboard = (Storyboard)window.FindResource("WindowCloseAnimation");
+                    storyboard.Completed += (s, _) => window.DialogResult = true;
+                    storyboard.Begin(window);
                 }
             });
         }

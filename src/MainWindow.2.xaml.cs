@@ -53,6 +53,9 @@ namespace CallaRio
             catch (Exception)
             {
                 _games = new List<Game>();
+                // 卡片随空列表刷新，并告知读取失败 / the cards follow the emptied list, and the failure is shown
+                UpdateGameCards();
+                Toast.Show(ToastType.Error, "读取游戏库失败");
             }
         }
 

@@ -260,6 +260,9 @@ namespace CallaRio
                     }
                     catch (Exception ex)
                     {
+                        // 配置读不出时按未选节点处理 / an unreadable config counts as no node chosen
+                        ServerInfoText.Text = "请选择区服节点";
+                        DllApi.SendRequest(3001, 8876, 31, 0, (game.name == null) ? "" : game.name, null, -1);
                     }
                 };
 

@@ -192,9 +192,9 @@ namespace CallaRio
                         timer.Tick += (sender2, args2) =>
                         {
                             var elapsed = DateTime.Now - startTime;
-                            // The "hh" format shows only the hours part, so after 24 hours the
-                            // display starts again from 00:00:00.
-                            string timerText = elapsed.ToString(@"hh\:mm\:ss");
+                            // Whole hours are shown, so after 24 hours the display goes on from
+                            // 24:00:00.
+                            string timerText = $"{(int)elapsed.TotalHours:D2}:{elapsed.Minutes:D2}:{elapsed.Seconds:D2}";
                             
                             // Ticks can land in the same second twice, so the cards are rewritten
                             // only when the text changes.

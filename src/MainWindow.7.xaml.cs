@@ -685,8 +685,14 @@ namespace CallaRio
                 // Subscribed before the window is shown, so data that arrives early is not missed.
                 TcpClientHandler.OnExclusiveGameDataReceived += gameListHandler;
 
-                // 窗口关闭时完成任务源
-                rechargeWindow.Closed += (s, args) => tcs.TrySetResult(true);
+                // 窗口关闭时退订并完成任务源，关闭的窗口不会再被 Show
+                // on close the handlers are unsubscribed, so a closed window is never shown again
+                rechargeWindow.Closed += (s, args) =>
+                {
+                    TcpClientHandler.OnPriceConfigUpdated -= priceConfigHandler;
+                    TcpClientHandler.OnExclusiveGameDataReceived -= gameListHandler;
+                    tcs.TrySetResult(true);
+                };
 
                 // The window is shown at once; the handlers call Show again once both the price
                 // configuration and the game list have arrived.

@@ -84,6 +84,7 @@ namespace CallaRio
                 loginWindow.Owner = this;
                 MaskLayer.Visibility = Visibility.Visible;
                 loginWindow.ShowDialog();
+                MaskLayer.Visibility = Visibility.Collapsed;
                 return;
             }
 
@@ -122,7 +123,8 @@ namespace CallaRio
                     }
                     catch (System.Exception ex)
                     {
-                        // A read or parse failure cancels the start without any message.
+                        // A read or parse failure cancels the start with a message.
+                        Toast.Show(ToastType.Error, "读取游戏库失败");
                         return;
                     }
                 }

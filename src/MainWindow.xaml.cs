@@ -235,7 +235,7 @@ namespace CallaRio
         private async void StartPacServer()
         {
             // The port is fixed at 23980. If the port is taken or the start fails, the error is
-            // swallowed and _pacServer may be null or not listening.
+            // shown and _pacServer may be null or not listening.
             try
             {
                 // 启动PAC服务器
@@ -244,6 +244,7 @@ namespace CallaRio
             }
             catch (Exception)
             {
+                Toast.Show(ToastType.Error, "本地PAC服务启动失败");
             }
         }
         #endregion

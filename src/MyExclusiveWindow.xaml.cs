@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -20,13 +21,16 @@ namespace CallaRio
 
             // The list has to be rebound here because replacing the ExclusiveNodes object is not
             // seen by the old ItemsSource.
-            GlobalData.Instance.PropertyChanged += (s, e) =>
+            PropertyChangedEventHandler rebind = (s, e) =>
             {
                 if (e.PropertyName == nameof(GlobalData.ExclusiveNodes))
                 {
                     ExclusiveListView.ItemsSource = GlobalData.Instance.ExclusiveNodes;
                 }
             };
+            GlobalData.Instance.PropertyChanged += rebind;
+            // 关闭时退订，单例不再持有本窗口 / unsubscribed on close, so the singleton no longer holds this window
+            this.Closed += (s, e) => GlobalData.Instance.PropertyChanged -= rebind;
             
             this.Loaded += (s, e) =>
             {

@@ -175,7 +175,12 @@ namespace CallaRio
             try
             {
                 _cancellationTokenSource?.Dispose();
-                _listenerTask?.Dispose();
+                // A task may be disposed only once it has finished; one that outlived the wait
+                // ends by itself, as its token is cancelled.
+                if (_listenerTask != null && _listenerTask.IsCompleted)
+                {
+                    _listenerTask.Dispose();
+                }
 
                 _cancellationTokenSource = null;
                 _listenerTask = null;
@@ -237,11 +242,12 @@ namespace CallaRio
                         {
                             // Awaiting the dispatcher operation holds off the next connection
                             // until this command has run on the UI thread. Commands therefore run
-                            // one at a time, in arrival order.
+                            // one at a time, in arrival order. Stop aborts a command still waiting
+                            // for the UI thread, since Stop may be blocking that thread.
                             LogStatus($"收到管道命令: {command}");
 
                             // 在UI线程上处理命令
-                            await _uiDispatcher.BeginInvoke(new Action(() =>
+                            var operation = _uiDispatcher.BeginInvoke(new Action(() =>
                             {
                                 try
                                 {
@@ -252,6 +258,10 @@ namespace CallaRio
                                     LogError($"处理管道命令 '{command}' 时发生错误: {ex.Message}");
                                 }
                             }));
+                            using (cancellationToken.Register(() => operation.Abort()))
+                            {
+                                await operation;
+                            }
                         }
                         else
                         {
@@ -288,8 +298,10 @@ namespace CallaRio
                 }
                 catch (UnauthorizedAccessException authEx)
                 {
-                    // Access errors are treated as permanent: the loop exits without retrying.
+                    // Access errors are treated as permanent: the loop exits without retrying,
+                    // and a later Start may begin a new one.
                     LogError($"管道访问权限错误: {authEx.Message}");
+                    _isRunning = false;
                     break;
                 }
                 catch (Exception ex)

@@ -650,9 +650,9 @@ namespace CallaRio
                 }
                 
                 // 发送CDK兑换请求
-                string cdk = CDKTextBox.Text;
-                // The value sent is the raw box text, not the trimmed cdkCode, so surrounding
-                // spaces or line breaks (the box accepts returns) are sent as typed.
+                // The trimmed code is sent, so surrounding spaces or line breaks (the box accepts
+                // returns) are dropped.
+                string cdk = cdkCode;
                 CDKTextBox.Text = string.Empty;
 
                 string hardData = AccelerateCore.GetHardwareInfo();

@@ -78,6 +78,11 @@ namespace CallaRio
         /// </summary>
         private readonly HashSet<Window> _registeredWindows = new HashSet<Window>();
 
+        /// <summary>
+        /// 注册时窗口自己设定的大小（缩放前） / each window's own size at registration, before any scaling
+        /// </summary>
+        private readonly Dictionary<Window, Size> _baseSizes = new Dictionary<Window, Size>();
+
         public UIScaleManager()
         {
             // 使用LocalApplicationData而不是应用程序目录，避免权限问题
@@ -108,6 +113,7 @@ namespace CallaRio
                 return;
 
             _registeredWindows.Add(window);
+            _baseSizes[window] = new Size(window.Width, window.Height);
 
             // 窗口关闭时自动注销
             window.Closed += (s, e) => UnregisterWindow(window);
@@ -125,6 +131,7 @@ namespace CallaRio
             if (window != null)
             {
                 _registeredWindows.Remove(window);
+                _baseSizes.Remove(window);
             }
         }
 
@@ -380,11 +387,12 @@ namespace CallaRio
                     return 600;
                 case "CustomMessageBox":
                     return 400;
-                // An unset Width is NaN, which fails the > 0 test and gives 800.
+                // An unset Width is NaN, which fails the > 0 test and gives 800. The width read
+                // is the one set before the first scaling, so scaling again does not compound.
                 default:
                     // 如果窗口指定了固定宽度，使用指定值
-                    if (window.Width > 0)
-                        return window.Width;
+                    if (_baseSizes.TryGetValue(window, out Size baseSize) && baseSize.Width > 0)
+                        return baseSize.Width;
                     return 800; // 默认宽度
             }
         }
@@ -418,8 +426,8 @@ namespace CallaRio
                 // An unset Height is NaN, which fails the > 0 test and gives 600.
                 default:
                     // 如果窗口指定了固定高度，使用指定值
-                    if (window.Height > 0)
-                        return window.Height;
+                    if (_baseSizes.TryGetValue(window, out Size baseSize) && baseSize.Height > 0)
+                        return baseSize.Height;
                     return 600; // 默认高度
             }
         }
