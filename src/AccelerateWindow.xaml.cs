@@ -117,8 +117,8 @@ namespace CallaRio
                 GlobalData.Instance.CurrentServerName = CurrentServerName;
                 GlobalData.Instance.CurrentNodeName = node.jd_name;
 
-                // 主窗口转到该游戏的加速页，同 MainWindow.3 对已保存节点的处理
-                // the main window goes to this game's acceleration page, as MainWindow.3 does for a saved node
+                // 主窗口转到该游戏的加速页，同 MainWindow.GameCard 对已保存节点的处理
+                // the main window goes to this game's acceleration page, as MainWindow.GameCard does for a saved node
                 if (Owner is MainWindow mainWindow)
                 {
                     mainWindow.MainTabControl.SelectedIndex = 2;
