@@ -36,7 +36,7 @@ namespace CallaRio
             };
 
             // 请求区服列表，回复3001 / ask for the server list, answered with 3001
-            DllApi.SendRequest(3001, 8876, 1, 0, gameName);
+            DllApi.SendRequest(3001, GlobalData.SecretKey, 1, 0, gameName);
         }
 
         public void UpdateGameServers(List<GameServer> servers)
@@ -54,7 +54,7 @@ namespace CallaRio
                     NodeListView.Items.Clear();
                     NodeHint.Text = "正在获取节点...";
                     // 请求节点列表，回复3002 / ask for the node list, answered with 3002
-                    DllApi.SendRequest(3002, 8876, 1, 0, $"{_gameName}({CurrentServerName})");
+                    DllApi.SendRequest(3002, GlobalData.SecretKey, 1, 0, $"{_gameName}({CurrentServerName})");
                 }
             }
             catch (Exception ex)
@@ -126,7 +126,7 @@ namespace CallaRio
                     mainWindow.SuccessPageImage.Source = GameImage.Source;
                     string modeText = GlobalData.Instance.GameMo == 1 ? "模式一" : "模式二";
                     mainWindow.ServerInfoText.Text = CurrentServerName + " - " + node.jd_name + " - " + modeText;
-                    DllApi.SendRequest(3001, 8876, 31, 0, _gameName + "(" + CurrentServerName + ")", null, -1);
+                    DllApi.SendRequest(3001, GlobalData.SecretKey, 31, 0, _gameName + "(" + CurrentServerName + ")", null, -1);
                 }
 
                 DialogResult = true;

@@ -293,12 +293,12 @@ namespace CallaRio
 
                 // 发送登录请求
                 DllApi.SendRequest(
-                    socket: 2001,    // 登录功能
-                    id: 8876,
-                    code: 1,         // 登录类型(1=账号登录)
-                    num: 0,
-                    message: loginData,
-                    num2: -1
+                    protocol: 2001,    // 登录功能
+                    key: GlobalData.SecretKey,
+                    functionId: 1,         // 登录类型(1=账号登录)
+                    isEncrypted: 0,
+                    jsonData: loginData,
+                    binaryDataLength: -1
                 );
             }
             catch (Exception ex)
@@ -438,12 +438,12 @@ namespace CallaRio
             
             // 发送获取验证码请求
             DllApi.SendRequest(
-                socket: 2001,    // 登录功能
-                id: 8876,
-                code: 3,         // 获取验证码类型
-                num: 0,
-                message: phoneNumber,
-                num2: -1
+                protocol: 2001,    // 登录功能
+                key: GlobalData.SecretKey,
+                functionId: 3,         // 获取验证码类型
+                isEncrypted: 0,
+                jsonData: phoneNumber,
+                binaryDataLength: -1
             );
         }
         // 注册
@@ -502,12 +502,12 @@ namespace CallaRio
 
             // 发送注册请求
             DllApi.SendRequest(
-                socket: 2001,    // 登录功能
-                id: 8876,
-                code: 2,         // 注册类型
-                num: 0,
-                message: registerData,
-                num2: -1
+                protocol: 2001,    // 登录功能
+                key: GlobalData.SecretKey,
+                functionId: 2,         // 注册类型
+                isEncrypted: 0,
+                jsonData: registerData,
+                binaryDataLength: -1
             );
         }
         #endregion
@@ -548,12 +548,12 @@ namespace CallaRio
             // 开始倒计时
             StartVerifyCodeCountdown(button);
             DllApi.SendRequest(
-                socket: 2001,    // 登录功能
-                id: 8876,
-                code: 3,         // 获取验证码类型
-                num: 0,
-                message: phoneNumber,
-                num2: -1
+                protocol: 2001,    // 登录功能
+                key: GlobalData.SecretKey,
+                functionId: 3,         // 获取验证码类型
+                isEncrypted: 0,
+                jsonData: phoneNumber,
+                binaryDataLength: -1
             );
         }
 
@@ -613,12 +613,12 @@ namespace CallaRio
 
             // 发送重置密码请求
             DllApi.SendRequest(
-                socket: 2001,    // 登录功能
-                id: 8876,
-                code: 4,         // 重置密码类型
-                num: 0,
-                message: resetData,
-                num2: -1
+                protocol: 2001,    // 登录功能
+                key: GlobalData.SecretKey,
+                functionId: 4,         // 重置密码类型
+                isEncrypted: 0,
+                jsonData: resetData,
+                binaryDataLength: -1
             );
         }
         #endregion

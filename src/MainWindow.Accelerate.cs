@@ -94,7 +94,7 @@ namespace CallaRio
                 // Reached only when the game is not in FreeGameList, no timer is running and
                 // RemainingDays is zero or less. The request carries "game(server)" and is sent
                 // before the warning.
-                DllApi.SendRequest(3001, 8876, 31, 0, $"{SuccessPageTitle.Text}({GlobalData.Instance.CurrentServerName})", null, -1);
+                DllApi.SendRequest(3001, GlobalData.SecretKey, 31, 0, $"{SuccessPageTitle.Text}({GlobalData.Instance.CurrentServerName})", null, -1);
                 Toast.Show(ToastType.Warning,"请先开始计时");
 
                 return;
@@ -217,11 +217,11 @@ namespace CallaRio
                     // 检查当前节点是否包含"独享"
                     if (GlobalData.Instance.CurrentNodeName.Contains("独享"))
                     {
-                        DllApi.SendRequest(3001, 8876, 8, 0, GlobalData.Instance.CurrentNodeName, data, -1);
+                        DllApi.SendRequest(3001, GlobalData.SecretKey, 8, 0, GlobalData.Instance.CurrentNodeName, data, -1);
                     }
                     else
                     {
-                        DllApi.SendRequest(3001, 8876, 5, 0, nodename, data, -1);
+                        DllApi.SendRequest(3001, GlobalData.SecretKey, 5, 0, nodename, data, -1);
                     }
                     
                 }

@@ -318,7 +318,7 @@ namespace CallaRio
                 GlobalData.Instance.IsTimerRunning = true;
     
 
-                DllApi.SendRequest(5001, 8876, 1, 0, GlobalData.Instance.UserInfo?.PhoneNumber ?? "");
+                DllApi.SendRequest(5001, GlobalData.SecretKey, 1, 0, GlobalData.Instance.UserInfo?.PhoneNumber ?? "");
 
                 // 禁用按钮，等待请求成功
                 StartTimerButton.IsEnabled = false;
@@ -345,7 +345,7 @@ namespace CallaRio
                 GlobalData.Instance.IsTimerRunning = false;
    
                 // Same request as the start branch except for the third argument, 2 instead of 1.
-                DllApi.SendRequest(5001, 8876, 2, 0, GlobalData.Instance.UserInfo?.PhoneNumber ?? "");
+                DllApi.SendRequest(5001, GlobalData.SecretKey, 2, 0, GlobalData.Instance.UserInfo?.PhoneNumber ?? "");
 
                 // 禁用按钮，等待请求成功
                 StartTimerButton.IsEnabled = false;

@@ -206,7 +206,7 @@ namespace CallaRio
             if (GlobalData.Instance.UserPhoneNumber != null) 
             {
                 var bodyData = Encoding.ASCII.GetBytes(GlobalData.Instance.UserPhoneNumber);
-                DllApi.SendRequest(9001, 8876, 1, 0, "", bodyData);
+                DllApi.SendRequest(9001, GlobalData.SecretKey, 1, 0, "", bodyData);
             }
         }
 
@@ -218,7 +218,7 @@ namespace CallaRio
         private void ScrollViewer_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
         {
             // 检查是否还有下一页
-            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / 4.0);
+            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / (double)GAMES_PER_PAGE);
             if (totalPages <= 1)
             {
                 // The wheel is always marked handled, so the scroll viewer never scrolls on its
@@ -262,7 +262,7 @@ namespace CallaRio
             if (newPage == currentPage) return;
 
             // 计算总页数
-            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / 4.0);
+            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / (double)GAMES_PER_PAGE);
             if (totalPages == 0) totalPages = 1;
             if (newPage < 1 || newPage > totalPages) return;
 
@@ -294,7 +294,7 @@ namespace CallaRio
             buttonContainer.Children.Clear();
 
             // 计算总页数
-            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / 4.0);
+            int totalPages = (int)Math.Ceiling(((_games?.Count ?? 0) + 1) / (double)GAMES_PER_PAGE);
             if (totalPages == 0) totalPages = 1;
 
             // 添加页码按钮

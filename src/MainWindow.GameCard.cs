@@ -247,7 +247,7 @@ namespace CallaRio
                                     
                                     // The game is reported as its name followed by the server in
                                     // parentheses, e.g. "A(B)" for game A on server B.
-                                    DllApi.SendRequest(3001, 8876, 31, 0, game.name + "(" + serverName + ")", null, -1);
+                                    DllApi.SendRequest(3001, GlobalData.SecretKey, 31, 0, game.name + "(" + serverName + ")", null, -1);
                                     return;
                                 }
                             }
@@ -255,14 +255,14 @@ namespace CallaRio
                             // and only the bare game name is reported; a null name is sent as an
                             // empty string.
                             txtServerInfo.Text = "请选择区服节点";
-                            DllApi.SendRequest(3001, 8876, 31, 0, (game.name == null) ? "" : game.name, null, -1);
+                            DllApi.SendRequest(3001, GlobalData.SecretKey, 31, 0, (game.name == null) ? "" : game.name, null, -1);
                         }
                     }
                     catch (Exception ex)
                     {
                         // 配置读不出时按未选节点处理 / an unreadable config counts as no node chosen
                         ServerInfoText.Text = "请选择区服节点";
-                        DllApi.SendRequest(3001, 8876, 31, 0, (game.name == null) ? "" : game.name, null, -1);
+                        DllApi.SendRequest(3001, GlobalData.SecretKey, 31, 0, (game.name == null) ? "" : game.name, null, -1);
                     }
                 };
 

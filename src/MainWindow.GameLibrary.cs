@@ -102,8 +102,8 @@ namespace CallaRio
             
             // Pages are 1-based and hold four games, so page 3 starts at index 8; a start past the
             // end yields an empty page.
-            int startIndex = (currentPage - 1) * 4;
-            var currentPageGames = _games.Skip(startIndex).Take(4).ToList();
+            int startIndex = (currentPage - 1) * GAMES_PER_PAGE;
+            var currentPageGames = _games.Skip(startIndex).Take(GAMES_PER_PAGE).ToList();
             
             foreach (var game in currentPageGames)
             {
@@ -113,7 +113,7 @@ namespace CallaRio
             
             // The add card appears only on a page with fewer than four games, so a full page never
             // shows it.
-            if (currentPageGames.Count < 4)
+            if (currentPageGames.Count < GAMES_PER_PAGE)
             {
                 var addCard = CreateAddGameCard();
                 gameCardsPanel.Children.Add(addCard);

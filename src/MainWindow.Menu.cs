@@ -486,7 +486,7 @@ namespace CallaRio
             // The logout request needs the phone number, so it is sent before the number is
             // cleared below.
             if (GlobalData.Instance.UserPhoneNumber != null)
-                DllApi.SendRequest(2001, 8876, 9, 0, GlobalData.Instance.UserPhoneNumber);
+                DllApi.SendRequest(2001, GlobalData.SecretKey, 9, 0, GlobalData.Instance.UserPhoneNumber);
 
             GlobalData.Instance.UserPhoneNumber = null;
         }
@@ -541,7 +541,7 @@ namespace CallaRio
             // Sent before the phone number is cleared, for the same reason as in
             // ExitUserMenuItem_Click.
             if (GlobalData.Instance.UserPhoneNumber != null)
-                DllApi.SendRequest(2001, 8876, 9, 0, GlobalData.Instance.UserPhoneNumber);
+                DllApi.SendRequest(2001, GlobalData.SecretKey, 9, 0, GlobalData.Instance.UserPhoneNumber);
 
             GlobalData.Instance.UserPhoneNumber = null;
         }

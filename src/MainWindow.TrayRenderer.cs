@@ -138,7 +138,7 @@ namespace CallaRio
                     {
                         // The login payload joins phone number and password with "@".
                         string loginData = phoneNumber + "@" + password;
-                        DllApi.SendRequest(2001, 8876, 1, 0, loginData, null, -1);
+                        DllApi.SendRequest(2001, GlobalData.SecretKey, 1, 0, loginData, null, -1);
                     }
                 }
             }

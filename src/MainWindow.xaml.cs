@@ -39,7 +39,7 @@ namespace CallaRio
         /// Local games page in fours. API games use API_GAMES_PER_PAGE (20) and their own page
         /// counter, _currentApiPage.
         /// </summary>
-        private const int GAMES_PER_PAGE = 4; // 修改为4个游戏一页
+        private const int GAMES_PER_PAGE = 4; // 每页4个游戏
 
         private DllApi.OnReconnectionDelegate _heartbeatCallback;
 

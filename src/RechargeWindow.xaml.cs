@@ -370,9 +370,9 @@ namespace CallaRio
         private void RequestPriceConfig()
         {          
             // 包月卡充值价格配置请求
-            DllApi.SendRequest(8001, 8876, 3, 0, "", null, -1);
+            DllApi.SendRequest(8001, GlobalData.SecretKey, 3, 0, "", null, -1);
             // 获取各充值按钮详细数据请求
-            DllApi.SendRequest(3001, 8876, 92, 0, "", null, -1);
+            DllApi.SendRequest(3001, GlobalData.SecretKey, 92, 0, "", null, -1);
         }
 
         // 价格配置更新回调
@@ -775,7 +775,7 @@ namespace CallaRio
                             returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
                         }
                         // 调用动态码接口（超级会员商品支付接口） - 支付宝
-                        DllApi.SendRequest(8888, 8876, 1, 0, returnGameName, null, -1);
+                        DllApi.SendRequest(8888, GlobalData.SecretKey, 1, 0, returnGameName, null, -1);
                     } else if (paymentMethod == 2) { // 微信
                         // The (int) cast above drops any fraction before this scaling, so 68.00
                         // becomes 68, which is sent as 6800 fen.
@@ -787,7 +787,7 @@ namespace CallaRio
                             returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
                         }
                         // 调用动态码接口（超级会员商品支付接口） - 微信
-                        DllApi.SendRequest(8888, 8876, 2, 0, returnGameName, null, -1);
+                        DllApi.SendRequest(8888, GlobalData.SecretKey, 2, 0, returnGameName, null, -1);
                     }
                 }
             }

@@ -498,7 +498,7 @@ namespace CallaRio
                 // Example: contact "abc", 其他问题, Wifi, "x" gives "abc@反馈类型：其他问题 网络类型：Wifi 问题描述：x";
                 // an empty contact leaves the string starting with "@".
                 var signature = contact + "@反馈类型：" + problemType + " 网络类型：" + networkType + " 问题描述：" + problemDescription;
-                DllApi.SendRequest(9001, 8876, 9, 0, signature, headBytes, -1);
+                DllApi.SendRequest(9001, GlobalData.SecretKey, 9, 0, signature, headBytes, -1);
                 
                 Toast.Show(ToastType.Success, "反馈提交成功，感谢您的反馈！");
             }
@@ -662,7 +662,7 @@ namespace CallaRio
                     : null;
                 // Sent as "code@hardware info".
                 var signature = cdk + "@" + hardData;
-                DllApi.SendRequest(4001, 8876, 1, 0, signature, headBytes, -1);
+                DllApi.SendRequest(4001, GlobalData.SecretKey, 1, 0, signature, headBytes, -1);
             }
             catch (Exception ex)
             {

@@ -115,7 +115,7 @@ namespace CallaRio
                 byte[] fullData = new byte[task.DataLength];
                 Marshal.Copy(task.DataBuffer, fullData, 0, task.DataLength);
 
-                var packet = TcpPacket.ParseFromBuffer(task.DataBuffer, task.DataLength, 8876);
+                var packet = TcpPacket.ParseFromBuffer(task.DataBuffer, task.DataLength, GlobalData.SecretKey);
                 switch (packet.Protocol)
                 {
                     case 2001: // 登录
@@ -316,7 +316,7 @@ namespace CallaRio
                                         var deviceno = GlobalData.Instance.UserInfo?.PhoneNumber ?? "";
                                         DllApi.SendRequest(
                                             5001,
-                                            8876,
+                                            GlobalData.SecretKey,
                                             functionId: 2,
                                             isEncrypted: 0,
                                             jsonData: deviceno,
@@ -362,7 +362,7 @@ namespace CallaRio
                         var phonenumber = userInfo.PhoneNumber;
                         DllApi.SendRequest(
                             3001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 9,
                             isEncrypted: 0,
                             jsonData: phonenumber,
@@ -371,7 +371,7 @@ namespace CallaRio
                         );
                         DllApi.SendRequest(
                             3001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 38,
                             isEncrypted: 0,
                             jsonData: "",
@@ -1090,7 +1090,7 @@ namespace CallaRio
                         // 发送启动请求，不阻塞当前操作
                         DllApi.SendRequest(
                             3001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 32,
                             isEncrypted: 0,
                             jsonData: functionName,
@@ -1876,7 +1876,7 @@ namespace CallaRio
                         string deviceno = GlobalData.Instance.UserInfo.PhoneNumber ?? "";
                         DllApi.SendRequest(
                             5001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 2,
                             isEncrypted: 0,
                             jsonData: deviceno,
@@ -1899,7 +1899,7 @@ namespace CallaRio
                         // 发送请求获取最新的用户信息
                         DllApi.SendRequest(
                             8888,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 10, // 使用协议10请求用户信息
                             isEncrypted: 0,
                             jsonData: loginRequest,
@@ -1948,7 +1948,7 @@ namespace CallaRio
                         string deviceno = GlobalData.Instance.UserInfo.PhoneNumber ?? "";
                         DllApi.SendRequest(
                             5001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 2,
                             isEncrypted: 0,
                             jsonData: deviceno,
@@ -1971,7 +1971,7 @@ namespace CallaRio
                         // 发送请求获取最新的用户信息
                         DllApi.SendRequest(
                             8888,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 10, // 使用协议10请求用户信息
                             isEncrypted: 0,
                             jsonData: loginRequest,
@@ -2021,7 +2021,7 @@ namespace CallaRio
                         // 发送请求获取最新的用户信息
                         DllApi.SendRequest(
                             8888,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 10, // 使用协议10请求用户信息
                             isEncrypted: 0,
                             jsonData: loginRequest,
@@ -2070,7 +2070,7 @@ namespace CallaRio
                         string deviceno = GlobalData.Instance.UserInfo.PhoneNumber ?? "";
                         DllApi.SendRequest(
                             5001,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 2,
                             isEncrypted: 0,
                             jsonData: deviceno,
@@ -2093,7 +2093,7 @@ namespace CallaRio
                         // 发送请求获取最新的用户信息
                         DllApi.SendRequest(
                             8888,
-                            8876,
+                            GlobalData.SecretKey,
                             functionId: 10, // 使用协议10请求用户信息
                             isEncrypted: 0,
                             jsonData: loginRequest,

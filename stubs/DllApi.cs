@@ -196,15 +196,6 @@ namespace CallaRio
             }
         }
 
-        /// <summary>
-        /// LoginWindow 的命名参数形式；num2 必填，好让五个参数的位置调用不产生歧义
-        /// the form LoginWindow names; num2 is required so that positional five-argument calls stay unambiguous
-        /// </summary>
-        public static void SendRequest(int socket, int id, int code, int num, string message, int num2)
-        {
-            SendRequest(socket, id, code, num, message, null, num2);
-        }
-
         public static void StartThreadPool()
         {
             for (int i = 0; i < 4; i++)
