@@ -73,7 +73,7 @@ namespace CallaRio
                     {
                         delayLabel.Text = delay >= 0 ? $"{delay}ms" : "超时";
                     }
-                    if (mainWindow.FindName("DelayLabel__C_") is TextBlock trafficLabel)
+                    if (mainWindow.FindName("TrafficLabel") is TextBlock trafficLabel)
                     {
                         trafficLabel.Text = $"{kilobytes}KB";
                     }

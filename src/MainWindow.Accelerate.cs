@@ -253,10 +253,10 @@ namespace CallaRio
                     delayLabel.Text = "0ms";
                 }
                 // This label is reset to "0KB", not "0ms".
-                var delayLabelB = this.FindName("DelayLabel__C_") as TextBlock;
-                if (delayLabelB != null)
+                var trafficLabel = this.FindName("TrafficLabel") as TextBlock;
+                if (trafficLabel != null)
                 {
-                    delayLabelB.Text = "0KB";
+                    trafficLabel.Text = "0KB";
                 }
 
                 // 重置所有游戏卡片的加速按钮状态
@@ -295,13 +295,13 @@ namespace CallaRio
                     }
                 }
                 // 重置进度条动画
-                var progressBar2 = AccelerateButton.Template.FindName("progressBar", AccelerateButton) as Border;
+                var progressBar = AccelerateButton.Template.FindName("progressBar", AccelerateButton) as Border;
                 // Same reason as at start: the animation must be cleared before Width = 0 can take
                 // effect.
-                if (progressBar2 != null)
+                if (progressBar != null)
                 {
-                    progressBar2.BeginAnimation(WidthProperty, null);
-                    progressBar2.Width = 0;
+                    progressBar.BeginAnimation(WidthProperty, null);
+                    progressBar.Width = 0;
                 }
 
                 // 调用外部类的停止加速方法

@@ -412,7 +412,7 @@ namespace CallaRio
                 MonthlyCards[0].OriginalPrice = config.MonthlyCard.Monthly * 1.5M;
                 MonthlyCards[0].Duration = (config.MonthlyCard.MonthlyDays).ToString();
                 // 设置赠送天数
-                MonthlyCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "1");
+                MonthlyCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "1");
                 // This is the price scaled to 30 days, e.g. 80 for 90 days gives 80 / 90 × 30 ≈
                 // 26.67. A zero day count makes the division throw.
                 MonthlyCards[0].AveragePrice = config.MonthlyCard.Monthly / config.MonthlyCard.MonthlyDays * 30;
@@ -421,21 +421,21 @@ namespace CallaRio
                 MonthlyCards[1].OriginalPrice = config.MonthlyCard.Quarterly * 1.5M;
                 MonthlyCards[1].Duration = (config.MonthlyCard.QuarterlyDays).ToString();
                 // 设置赠送天数
-                MonthlyCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "2");
+                MonthlyCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "2");
                 MonthlyCards[1].AveragePrice = config.MonthlyCard.Quarterly / config.MonthlyCard.QuarterlyDays * 30;
 
                 MonthlyCards[2].Price = config.MonthlyCard.HalfYear;
                 MonthlyCards[2].OriginalPrice = config.MonthlyCard.HalfYear * 1.5M;
                 MonthlyCards[2].Duration = (config.MonthlyCard.HalfYearDays).ToString();
                 // 设置赠送天数
-                MonthlyCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "3");
+                MonthlyCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "3");
                 MonthlyCards[2].AveragePrice = config.MonthlyCard.HalfYear / config.MonthlyCard.HalfYearDays * 30;
 
                 MonthlyCards[3].Price = config.MonthlyCard.Yearly;
                 MonthlyCards[3].OriginalPrice = config.MonthlyCard.Yearly * 1.5M;
                 MonthlyCards[3].Duration = (config.MonthlyCard.YearlyDays).ToString();
                 // 设置赠送天数
-                MonthlyCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "4");
+                MonthlyCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "4");
                 MonthlyCards[3].AveragePrice = config.MonthlyCard.Yearly / config.MonthlyCard.YearlyDays * 30;
             }
 
@@ -449,7 +449,7 @@ namespace CallaRio
                 // "10".
                 PointCards[0].Duration = (config.PointCard.Points100Seconds / 3600M).ToString();
                 // 设置赠送天数
-                PointCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "5");
+                PointCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "5");
                 // This is the price per hour, e.g. 10 for 36000 seconds gives 10 × 3600 / 36000 =
                 // 1. Zero seconds makes it throw.
                 PointCards[0].AveragePrice = (config.PointCard.Points100 * 3600) / config.PointCard.Points100Seconds;
@@ -458,21 +458,21 @@ namespace CallaRio
                 PointCards[1].OriginalPrice = config.PointCard.Points300 * 1.5M;
                 PointCards[1].Duration = (config.PointCard.Points300Seconds / 3600M).ToString();
                 // 设置赠送天数
-                PointCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "6");
+                PointCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "6");
                 PointCards[1].AveragePrice = (config.PointCard.Points300 * 3600) / config.PointCard.Points300Seconds;
 
                 PointCards[2].Price = config.PointCard.Points500;
                 PointCards[2].OriginalPrice = config.PointCard.Points500 * 1.5M;
                 PointCards[2].Duration = (config.PointCard.Points500Seconds / 3600M).ToString();
                 // 设置赠送天数
-                PointCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "7");
+                PointCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "7");
                 PointCards[2].AveragePrice = (config.PointCard.Points500 * 3600) / config.PointCard.Points500Seconds;
 
                 PointCards[3].Price = config.PointCard.Points1000;
                 PointCards[3].OriginalPrice = config.PointCard.Points1000 * 1.5M;
                 PointCards[3].Duration = (config.PointCard.Points1000Seconds / 3600M).ToString();
                 // 设置赠送天数
-                PointCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "8");
+                PointCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "8");
                 PointCards[3].AveragePrice = (config.PointCard.Points1000 * 3600) / config.PointCard.Points1000Seconds;
             }
 
@@ -484,28 +484,28 @@ namespace CallaRio
                 ExclusiveCards[0].OriginalPrice = config.Exclusive.Monthly * 1.5M;
                 ExclusiveCards[0].Duration = (config.Exclusive.MonthlyDays).ToString();
                 // 设置赠送天数
-                ExclusiveCards[0].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "9");
+                ExclusiveCards[0].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "9");
                 ExclusiveCards[0].AveragePrice = config.Exclusive.Monthly / config.Exclusive.MonthlyDays * 30;
 
                 ExclusiveCards[1].Price = config.Exclusive.Quarterly;
                 ExclusiveCards[1].OriginalPrice = config.Exclusive.Quarterly * 1.5M;
                 ExclusiveCards[1].Duration = (config.Exclusive.QuarterlyDays).ToString();
                 // 设置赠送天数
-                ExclusiveCards[1].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "10");
+                ExclusiveCards[1].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "10");
                 ExclusiveCards[1].AveragePrice = config.Exclusive.Quarterly / config.Exclusive.QuarterlyDays * 30;
 
                 ExclusiveCards[2].Price = config.Exclusive.HalfYear;
                 ExclusiveCards[2].OriginalPrice = config.Exclusive.HalfYear * 1.5M;
                 ExclusiveCards[2].Duration = (config.Exclusive.HalfYearDays).ToString();
                 // 设置赠送天数
-                ExclusiveCards[2].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "11");
+                ExclusiveCards[2].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "11");
                 ExclusiveCards[2].AveragePrice = config.Exclusive.HalfYear / config.Exclusive.HalfYearDays * 30;
 
                 ExclusiveCards[3].Price = config.Exclusive.Yearly;
                 ExclusiveCards[3].OriginalPrice = config.Exclusive.Yearly * 1.5M;
                 ExclusiveCards[3].Duration = (config.Exclusive.YearlyDays).ToString();
                 // 设置赠送天数
-                ExclusiveCards[3].BonusDays = TcpClientHandler.GetConfigParam13FromData(config.RawData, "12");
+                ExclusiveCards[3].BonusDays = TcpClientHandler.GetBonusDaysFromData(config.RawData, "12");
                 ExclusiveCards[3].AveragePrice = config.Exclusive.Yearly / config.Exclusive.YearlyDays * 30;
             }
         }
@@ -764,30 +764,30 @@ namespace CallaRio
                     // 构造请求数据：clientid + 手机号 + 游戏名(服务器原始名称) + '@' + 金额 + '#' + 订单号
                     int intAmount = (int)amount;
                     // 根据类型确定请求数据中的游戏格式
-                    string returnGameName;
+                    string paymentRequest;
                     // The payload is clientId_phone_game(serverOriginal)@amount#orderNo. For a
                     // non-exclusive card, or an exclusive one with nothing chosen, the part
                     // between '_' and '@' is only "()".
                     if(paymentMethod == 1) { // 支付宝
                         if(type == 3) { // 专享卡
-                            returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_{selectedGame}({selectedServerOriginal})@{intAmount}#{timeStamp}";
+                            paymentRequest = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_{selectedGame}({selectedServerOriginal})@{intAmount}#{timeStamp}";
                         } else { // 包月卡或计时卡
-                            returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
+                            paymentRequest = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
                         }
                         // 调用动态码接口（超级会员商品支付接口） - 支付宝
-                        DllApi.SendRequest(8888, GlobalData.SecretKey, 1, 0, returnGameName, null, -1);
+                        DllApi.SendRequest(8888, GlobalData.SecretKey, 1, 0, paymentRequest, null, -1);
                     } else if (paymentMethod == 2) { // 微信
                         // The (int) cast above drops any fraction before this scaling, so 68.00
                         // becomes 68, which is sent as 6800 fen.
                         intAmount = intAmount * 100; // 微信金额以分为单位
                         // 根据类型确定请求数据中的游戏格式
                         if(type == 3) { // 专享卡
-                            returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_{selectedGame}({selectedServerOriginal})@{intAmount}#{timeStamp}";
+                            paymentRequest = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_{selectedGame}({selectedServerOriginal})@{intAmount}#{timeStamp}";
                         } else { // 包月卡或计时卡
-                            returnGameName = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
+                            paymentRequest = $"{clientId}_{GlobalData.Instance.UserInfo.PhoneNumber}_()@{intAmount}#{timeStamp}";
                         }
                         // 调用动态码接口（超级会员商品支付接口） - 微信
-                        DllApi.SendRequest(8888, GlobalData.SecretKey, 2, 0, returnGameName, null, -1);
+                        DllApi.SendRequest(8888, GlobalData.SecretKey, 2, 0, paymentRequest, null, -1);
                     }
                 }
             }

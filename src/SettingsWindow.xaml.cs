@@ -497,8 +497,8 @@ namespace CallaRio
                     : null;
                 // Example: contact "abc", 其他问题, Wifi, "x" gives "abc@反馈类型：其他问题 网络类型：Wifi 问题描述：x";
                 // an empty contact leaves the string starting with "@".
-                var signature = contact + "@反馈类型：" + problemType + " 网络类型：" + networkType + " 问题描述：" + problemDescription;
-                DllApi.SendRequest(9001, GlobalData.SecretKey, 9, 0, signature, headBytes, -1);
+                var feedbackData = contact + "@反馈类型：" + problemType + " 网络类型：" + networkType + " 问题描述：" + problemDescription;
+                DllApi.SendRequest(9001, GlobalData.SecretKey, 9, 0, feedbackData, headBytes, -1);
                 
                 Toast.Show(ToastType.Success, "反馈提交成功，感谢您的反馈！");
             }
@@ -652,17 +652,16 @@ namespace CallaRio
                 // 发送CDK兑换请求
                 // The trimmed code is sent, so surrounding spaces or line breaks (the box accepts
                 // returns) are dropped.
-                string cdk = cdkCode;
                 CDKTextBox.Text = string.Empty;
 
-                string hardData = AccelerateCore.GetHardwareInfo();
+                string hardwareInfo = AccelerateCore.GetHardwareInfo();
 
                 byte[] headBytes = !string.IsNullOrEmpty(GlobalData.Instance.UserInfo?.PhoneNumber) 
                     ? System.Text.Encoding.ASCII.GetBytes(GlobalData.Instance.UserInfo.PhoneNumber) 
                     : null;
                 // Sent as "code@hardware info".
-                var signature = cdk + "@" + hardData;
-                DllApi.SendRequest(4001, GlobalData.SecretKey, 1, 0, signature, headBytes, -1);
+                var exchangeData = cdkCode + "@" + hardwareInfo;
+                DllApi.SendRequest(4001, GlobalData.SecretKey, 1, 0, exchangeData, headBytes, -1);
             }
             catch (Exception ex)
             {

@@ -140,13 +140,13 @@ namespace CallaRio
                         HandleTimerPause();
                         break;
                     case 5004: // 停止计时
-                        Handle5004(task.ClientId, packet, fullData);
+                        HandleTimerStopped(task.ClientId, packet, fullData);
                         break;
                     case 20011: // 密码错误
                         HandlePasswordError(task.ClientId, packet, fullData);
                         break;
                     case 9999: // 异地登录
-                        Handle9999(task.ClientId, packet, fullData);
+                        HandleRemoteLogin(task.ClientId, packet, fullData);
                         break;
                     case 3001: // 游戏列表
                         HandleGameServers(task.ClientId, packet, fullData);
@@ -188,10 +188,10 @@ namespace CallaRio
                         HandleExclusiveRechargeNotification(task.ClientId, packet, fullData);
                         break;
                     case 90011: // 断开客户端连接
-                        Handle90011(task.ClientId, packet, fullData);
+                        HandleDisconnectRequest(task.ClientId, packet, fullData);
                         break;
                     case 30038: // 免费加速游戏列表
-                        Handle30038(task.ClientId, packet, fullData);
+                        HandleFreeGameList(task.ClientId, packet, fullData);
                         break;
                     case 30051: // 节点失效
                         HandleAccelerationFailure(task.ClientId, packet, fullData);
@@ -398,7 +398,7 @@ namespace CallaRio
             }
         }
 
-        private static void Handle9999(int clientId, TcpPacket packet, byte[] rawData)
+        private static void HandleRemoteLogin(int clientId, TcpPacket packet, byte[] rawData)
         {
             try
             {
@@ -739,26 +739,26 @@ namespace CallaRio
 
                             // game_ms
                             string ms = gameInfo?.game_ms?.ToString() ?? "";
-                            List<(string Url, string Ip)> gameUrls = new List<(string, string)>();
+                            List<(string Name, string Url)> gameLinks = new List<(string, string)>();
 
                             if (!string.IsNullOrEmpty(ms))
                             {
                                 // 按逗号分割
                                 var pairs = ms.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                                // 每两个元素是一对 URL,IP
+                                // 每两个元素是一对 名称,链接
                                 for (int i = 0; i < pairs.Length; i += 2)
                                 {
                                     if (i + 1 < pairs.Length)
                                     {
-                                        string url = pairs[i].Trim();
-                                        string ip = pairs[i + 1].Trim();
-                                        gameUrls.Add((Url: url, Ip: ip));
+                                        string name = pairs[i].Trim();
+                                        string url = pairs[i + 1].Trim();
+                                        gameLinks.Add((Name: name, Url: url));
                                     }
                                 }
                             }
                             // 使用 UpdateGameLinks 方法更新多个游戏链接
-                            mainWindow.UpdateGameLinks(gameUrls);
+                            mainWindow.UpdateGameLinks(gameLinks);
                         }
                     });
                 }
@@ -839,12 +839,12 @@ namespace CallaRio
 
                             if (tipsText != null && tipsBackground != null && tipsBanner != null)
                             {
-                                string gamePath = (jsonObject?.game_bj ?? "").ToString();
+                                string gameBj = (jsonObject?.game_bj ?? "").ToString();
                                 // 只要game_bj不为空就显示消息条
-                                if (!string.IsNullOrEmpty(gamePath))
+                                if (!string.IsNullOrEmpty(gameBj))
                                 {
                                     // 显示横幅提示文本
-                                    tipsText.Text = gamePath.Trim();
+                                    tipsText.Text = gameBj.Trim();
 
                                     // 显示组件
                                     tipsBanner.Visibility = System.Windows.Visibility.Visible;
@@ -854,27 +854,27 @@ namespace CallaRio
                             }
 
                             // 处理游戏链接
-                            string gameGameMs = (jsonObject?.game_ms ?? "").ToString();
-                            List<(string Url, string Ip)> gameUrlss = new List<(string, string)>();
-                            if (!string.IsNullOrEmpty(gameGameMs))
+                            string gameMs = (jsonObject?.game_ms ?? "").ToString();
+                            List<(string Name, string Url)> gameLinks = new List<(string, string)>();
+                            if (!string.IsNullOrEmpty(gameMs))
                             {
                                 // 按逗号分割
-                                var pairs = gameGameMs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                                var pairs = gameMs.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                                // 每两个元素是一对 URL,IP
+                                // 每两个元素是一对 名称,链接
                                 for (int i = 0; i < pairs.Length; i += 2)
                                 {
                                     if (i + 1 < pairs.Length)
                                     {
-                                        string url = pairs[i].Trim();
-                                        string ip = pairs[i + 1].Trim();
-                                        gameUrlss.Add((Url: url, Ip: ip));
+                                        string name = pairs[i].Trim();
+                                        string url = pairs[i + 1].Trim();
+                                        gameLinks.Add((Name: name, Url: url));
                                     }
                                 }                                
                             }
 
                             // 使用 UpdateGameLinks 方法更新多个游戏链接
-                            mainWindow.UpdateGameLinks(gameUrlss);
+                            mainWindow.UpdateGameLinks(gameLinks);
 
                             // 等待5秒（5000毫秒）
                             await Task.Delay(5000);
@@ -1072,20 +1072,20 @@ namespace CallaRio
                 if (jsonObject?.jd_url != null)
                 {
                     string jdUrl = jsonObject.jd_url.ToString();
-                    string jd_ip = jsonObject.jd_ip.ToString();
+                    string jdIp = jsonObject.jd_ip.ToString();
 
                     // 在UI线程中启动计时器
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         // 保存节点URL到全局变量
                         GlobalData.Instance.JdUrl = jdUrl;
-                        GlobalData.Instance.JdIp = jd_ip;
+                        GlobalData.Instance.JdIp = jdIp;
 
                         // 启动加速计时器
                         AccelerateTimer.Instance.Start();
 
                         // 发送启动类型为32的请求 - 游戏名称（区服名称）
-                        var functionName = GlobalData.Instance.CurrentGameName + "(" + GlobalData.Instance.CurrentServerName + ")";
+                        var gameServerName = GlobalData.Instance.CurrentGameName + "(" + GlobalData.Instance.CurrentServerName + ")";
 
                         // 发送启动请求，不阻塞当前操作
                         DllApi.SendRequest(
@@ -1093,7 +1093,7 @@ namespace CallaRio
                             GlobalData.SecretKey,
                             functionId: 32,
                             isEncrypted: 0,
-                            jsonData: functionName,
+                            jsonData: gameServerName,
                             binaryData: null,
                             binaryDataLength: -1
                         );
@@ -1311,8 +1311,8 @@ namespace CallaRio
             return 0;
         }
 
-        // 获取配置文本的方法
-        public static string GetConfigParam13FromData(Dictionary<string, object> data, string key)
+        // 辅助方法 - 从价格数据中获取赠送天数
+        public static string GetBonusDaysFromData(Dictionary<string, object> data, string key)
         {
             try
             {
@@ -1641,7 +1641,7 @@ namespace CallaRio
             });
         }
 
-        private static void Handle5004(int clientId, TcpPacket packet, byte[] rawData)
+        private static void HandleTimerStopped(int clientId, TcpPacket packet, byte[] rawData)
         {
             try
             {
@@ -1767,11 +1767,11 @@ namespace CallaRio
                             delayLabel.Text = "0ms";
                         }
 
-                        // 重置速度显示
-                        var downloadSpeedLabel = mainWindow.FindName("DelayLabel__C_") as TextBlock;
-                        if (downloadSpeedLabel != null)
+                        // 重置流量显示
+                        var trafficLabel = mainWindow.FindName("TrafficLabel") as TextBlock;
+                        if (trafficLabel != null)
                         {
-                            downloadSpeedLabel.Text = "0KB";
+                            trafficLabel.Text = "0KB";
                         }
 
                         // 恢复所有游戏卡片按钮状态
@@ -2108,12 +2108,12 @@ namespace CallaRio
             }
         }
 
-        private static void Handle90011(int clientId, TcpPacket packet, byte[] rawData)
+        private static void HandleDisconnectRequest(int clientId, TcpPacket packet, byte[] rawData)
         {
             // 这个协议用于让客户端主动断开连接，当前不做处理
         }
 
-        private static void Handle30038(int clientId, TcpPacket packet, byte[] rawData)
+        private static void HandleFreeGameList(int clientId, TcpPacket packet, byte[] rawData)
         {
             try
             {
@@ -2223,11 +2223,11 @@ namespace CallaRio
                                     delayLabel.Text = "0ms";
                                 }
 
-                                // 重置速度显示
-                                var downloadSpeedLabel = mainWindow.FindName("DelayLabel__C_") as TextBlock;
-                                if (downloadSpeedLabel != null)
+                                // 重置流量显示
+                                var trafficLabel = mainWindow.FindName("TrafficLabel") as TextBlock;
+                                if (trafficLabel != null)
                                 {
-                                    downloadSpeedLabel.Text = "0KB";
+                                    trafficLabel.Text = "0KB";
                                 }
                             });
                         }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
