@@ -23,7 +23,7 @@ namespace CallaRio
         /// TriggerLoginSuccess acts only on the most recently created LoginWindow while it is open.
         /// </summary>
         private static LoginWindow _currentInstance;
-        private string _hardwareInfo;  // 添加字段存储硬件信息
+        private string _hardwareInfo;  // 硬件信息
         /// <summary>
         /// The countdown state below is static so it is shared by every LoginWindow. A window
         /// opened while a countdown runs picks it up in LoginWindow_Loaded.
@@ -171,7 +171,7 @@ namespace CallaRio
             }
         }
 
-        // 添加静态方法用于触发登录成功
+        // 静态方法，用于触发登录成功
         public static void TriggerLoginSuccess(string phoneNumber)
         {
             // Runs on the UI thread because it sets DialogResult and starts an animation,

@@ -50,7 +50,6 @@ namespace CallaRio
 
                     if (AccelerateButton != null)
                     {
-                        // 添加数据绑定检查
                         var currentContent = AccelerateButton.Content?.ToString();
                         var newContent = $"{progressPercentage}%";
                         if (currentContent != newContent)
@@ -411,7 +410,7 @@ namespace CallaRio
         public void SetAnimationState(bool enabled)
         {
             // ImageTimer_Tick checks this flag, so a tick already queued after Stop does nothing.
-            _isAnimationEnabled = enabled                      ;
+            _isAnimationEnabled = enabled;
             
             if (enabled)
             {

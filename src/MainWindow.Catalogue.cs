@@ -300,7 +300,7 @@ namespace CallaRio
                 // 开始计时：检查余额，余额为0时无法开始
                 if (GlobalData.Instance.UserInfo != null)
                 {
-                    string dkTime = GlobalData.Instance.UserInfo.DkTime; // 可用游戏时长，单位：分钟
+                    string dkTime = GlobalData.Instance.UserInfo.DkTime; // 可用游戏时长，单位：秒
                     // If UserInfo is null or DkTime is missing or not a number, the balance check
                     // is skipped and timing still starts. Only a parsed value of 0 or less blocks
                     // it.

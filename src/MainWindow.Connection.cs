@@ -145,12 +145,11 @@ namespace CallaRio
         }
         private async void StartTcpConnection(object sender, RoutedEventArgs e)
         {
-            var serverPort = SERVER_PORT;
             bool isUDP = false;
             bool isBlock = true;
             
             // 首先尝试主服务器
-            bool connected = DllApi.TcpClientStart(SERVER_ADDRESS, serverPort, isUDP,
+            bool connected = DllApi.TcpClientStart(SERVER_ADDRESS, SERVER_PORT, isUDP,
                 _tcpClientHandler.OnReceiveCallback,
                 _tcpClientHandler.OnCloseCallback,
                 _tcpClientHandler.OnConnectCallback, isBlock);
@@ -159,7 +158,7 @@ namespace CallaRio
             if (!connected)
             {
                 // The backup server is tried on the same port as the main one.
-                connected = DllApi.TcpClientStart(BACKUP_SERVER_ADDRESS, serverPort, isUDP,
+                connected = DllApi.TcpClientStart(BACKUP_SERVER_ADDRESS, SERVER_PORT, isUDP,
                     _tcpClientHandler.OnReceiveCallback,
                     _tcpClientHandler.OnCloseCallback,
                     _tcpClientHandler.OnConnectCallback, isBlock);
@@ -178,8 +177,7 @@ namespace CallaRio
                 // only this function pointer; a delegate reachable from nothing else could be
                 // collected while the pointer is still called.
                 var callbackPointer = Marshal.GetFunctionPointerForDelegate(_heartbeatCallback);
-                int CallbackPointer = callbackPointer.ToInt32();
-                DllApi.Echs_TcpClient_ReConnection(30, CallbackPointer);
+                DllApi.Echs_TcpClient_ReConnection(30, callbackPointer.ToInt32());
 
                 // 延迟检查自动登录
                 var autoLoginTimer = new System.Windows.Threading.DispatcherTimer();
@@ -354,7 +352,7 @@ namespace CallaRio
                 MaskLayer.Visibility = Visibility.Visible;
                 
                 // 打开登录窗口
-                bool? result = loginWindow.ShowDialog();
+                loginWindow.ShowDialog();
                 
                 // 隐藏遮罩层
                 MaskLayer.Visibility = Visibility.Collapsed;

@@ -211,13 +211,13 @@ namespace CallaRio
                 }
             }
 
-            // 步骤2：设置托盘基础属性（保持不变）
+            // 步骤2：设置托盘基础属性
             _notifyIcon.Text = "BOSS加速器";
             // The tray icon is visible as soon as it is created, not only while the window is
             // hidden.
             _notifyIcon.Visible = true;
 
-            // 步骤3：初始化自定义样式的右键菜单（保持不变）
+            // 步骤3：初始化自定义样式的右键菜单
             var contextMenuStrip = new WinForms.ContextMenuStrip();
             contextMenuStrip.BackColor = System.Drawing.Color.FromArgb(13, 15, 21);
             contextMenuStrip.ForeColor = System.Drawing.Color.White;
@@ -229,7 +229,7 @@ namespace CallaRio
             contextMenuStrip.Padding = new WinForms.Padding(3, 2, 3, 2);
             contextMenuStrip.Font = new System.Drawing.Font("Microsoft YaHei UI", 11.0f, System.Drawing.FontStyle.Regular);
 
-            // 步骤4：创建自定义样式的菜单项（保持不变）
+            // 步骤4：创建自定义样式的菜单项
             var bringToFrontItem = new WinForms.ToolStripMenuItem();
             bringToFrontItem.Text = "显示主界面";
             bringToFrontItem.BackColor = System.Drawing.Color.FromArgb(13, 15, 21);
@@ -242,7 +242,7 @@ namespace CallaRio
             exitItem.ForeColor = System.Drawing.Color.White;
             exitItem.Padding = new WinForms.Padding(0, 10, 0, 10);
 
-            // 步骤5：设置菜单项的鼠标事件（保持不变）
+            // 步骤5：设置菜单项的鼠标事件
             bringToFrontItem.MouseLeave += (s, e) =>
             {
                 // Restores white text when the pointer leaves, undoing any colour the hover
@@ -254,7 +254,7 @@ namespace CallaRio
                 if (s is WinForms.ToolStripMenuItem item) item.ForeColor = System.Drawing.Color.White;
             };
 
-            // 步骤6：设置菜单项的点击事件（保持不变）
+            // 步骤6：设置菜单项的点击事件
             bringToFrontItem.Click += (s, e) =>
             {
                 // Cleared so that a later minimize leaves the window in the taskbar instead of
@@ -273,14 +273,14 @@ namespace CallaRio
                 this.Close();
             };
 
-            // 步骤7：将菜单项添加到菜单中（保持不变）
+            // 步骤7：将菜单项添加到菜单中
             contextMenuStrip.Items.Add(bringToFrontItem);
             contextMenuStrip.Items.Add(exitItem);
 
-            // 步骤8：将菜单关联到托盘图标（保持不变）
+            // 步骤8：将菜单关联到托盘图标
             _notifyIcon.ContextMenuStrip = contextMenuStrip;
 
-            // 步骤9：为托盘图标添加双击事件（保持不变）
+            // 步骤9：为托盘图标添加双击事件
             _notifyIcon.DoubleClick += (s, e) =>
             {
                 // Same restore sequence as the "显示主界面" menu item; both paths must reset
@@ -549,7 +549,7 @@ namespace CallaRio
         // 设置按钮点击事件
         private void SettingsButton_Click(object sender, RoutedEventArgs e)
         {
-            settingsPopup.IsOpen = !settingsPopup.IsOpen; // 保持原有逻辑
+            settingsPopup.IsOpen = !settingsPopup.IsOpen;
         }
 
         // 设置按钮标签鼠标进入（保持弹框打开）

@@ -27,7 +27,7 @@ namespace CallaRio
 
         private TcpClientHandler _tcpClientHandler;
 
-        // 添加游戏链接数据集合
+        // 游戏链接数据集合
         private List<Models.Game> _games;
 
         private int _currentApiPage = 1;
@@ -44,7 +44,7 @@ namespace CallaRio
         private DllApi.OnReconnectionDelegate _heartbeatCallback;
 
 
-        // 添加API游戏相关字段
+        // API游戏相关字段
         private const int API_GAMES_PER_PAGE = 20; // API游戏每页显示数量
         private bool _isLoadingMore = false;
         //---------------------
@@ -63,7 +63,7 @@ namespace CallaRio
         private readonly Storyboard slideInFromLeft;
         private bool _isImage1Visible = true;
         private bool _isImage2Visible = false;
-        private bool _closeToTray = true; // 新增
+        private bool _closeToTray = true;
         private bool _isAnimationEnabled = true;
 
         // 广告图
@@ -96,13 +96,13 @@ namespace CallaRio
 
         // 系统托盘图标
         private System.Windows.Forms.NotifyIcon _notifyIcon;
-        private bool _isClosing = false; // 添加标志位
+        private bool _isClosing = false; // 最小化时是否隐藏到托盘
 
 
-        // 添加管道监听器
+        // 管道监听器
         private PipeListener _pipeListener;
 
-        // 添加PAC服务器
+        // PAC服务器
         private PacServer _pacServer;
 
         // 按钮超时计时器
@@ -264,7 +264,7 @@ namespace CallaRio
             // the window resources.
             slideInFromRight = (Storyboard)FindResource("SlideInFromRight");
             slideInFromLeft = (Storyboard)FindResource("SlideInFromLeft");
-            // 添加：加载游戏数据
+            // 加载游戏数据
             LoadGames();
             // 加载API游戏数据
             LoadApiGames();
@@ -294,7 +294,7 @@ namespace CallaRio
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            // 使用 DateTimeOffset.UtcNow 替换 DateTime.UtcNow
+            // 记录程序启动时间戳（unix秒）
             GlobalData.Instance.StartupTimestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString();
 
             // 加载DNS代理配置

@@ -300,7 +300,7 @@ namespace CallaRio
             if (sender is RadioButton radioButton && radioButton.Tag != null)
             {
                 // Only Checked is handled; the button being unchecked does not change the page.
-                string pageName = radioButton.Tag.ToString()!;
+                string pageName = radioButton.Tag.ToString();
                 ShowPage(pageName);
             }
         }
@@ -479,8 +479,8 @@ namespace CallaRio
             try
             {
                 // 发送反馈请求
-                string problemType = problemTypeRadio.Content.ToString()!;
-                string networkType = networkTypeRadio.Content.ToString()!;
+                string problemType = problemTypeRadio.Content.ToString();
+                string networkType = networkTypeRadio.Content.ToString();
                 string problemDescription = FeedbackTextBox.Text;
                 string contact = ContactTextBox.Text;
                 // Values are copied to locals before the form is cleared; clearing happens before
@@ -516,7 +516,7 @@ namespace CallaRio
             {
                 // Tag holds the image path the template binds to; hover swaps the 1.png suffix for
                 // 2.png, e.g. wifi1.png becomes wifi2.png.
-                string currentTag = button.Tag.ToString()!;
+                string currentTag = button.Tag.ToString();
                 button.Tag = currentTag.Replace("1.png", "2.png");
             }
         }
@@ -530,7 +530,7 @@ namespace CallaRio
                 if (button.IsChecked != true)
                 {
                     // A checked button keeps its 2.png image when the pointer leaves.
-                    string currentTag = button.Tag.ToString()!;
+                    string currentTag = button.Tag.ToString();
                     button.Tag = currentTag.Replace("2.png", "1.png");
                 }
             }
@@ -542,7 +542,7 @@ namespace CallaRio
             if (sender is RadioButton button)
             {
                 // Replace does nothing if hover already switched to 2.png.
-                string currentTag = button.Tag.ToString()!;
+                string currentTag = button.Tag.ToString();
                 button.Tag = currentTag.Replace("1.png", "2.png");
             }
         }
@@ -552,7 +552,7 @@ namespace CallaRio
         {
             if (sender is RadioButton button)
             {
-                string currentTag = button.Tag.ToString()!;
+                string currentTag = button.Tag.ToString();
                 button.Tag = currentTag.Replace("2.png", "1.png");
             }
         }

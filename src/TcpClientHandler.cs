@@ -791,14 +791,9 @@ namespace CallaRio
 
                         GlobalData.Instance.GameMoshi = (jsonObject?.game_moshi ?? "").ToString();
 
-                        // 处理浏览器兼容模式 - 将动态对象转换为字符串后再检查
-                        if (!string.IsNullOrEmpty(GlobalData.Instance.GameMoshi.ToString()))
+                        // 如果游戏指定浏览器兼容模式为空，使用用户设置的浏览器兼容模式
+                        if (string.IsNullOrEmpty(GlobalData.Instance.GameMoshi))
                         {
-                            GlobalData.Instance.GameMoshi = GlobalData.Instance.GameMoshi.ToString();
-                        }
-                        else
-                        {
-                            // 如果游戏指定浏览器兼容模式为空，使用用户设置的浏览器兼容模式
                             GlobalData.Instance.GameMoshi = GlobalData.Instance.GameMo.ToString();
                         }
 
@@ -930,7 +925,7 @@ namespace CallaRio
                                                 }
                                             });
 
-                                            // 🔥 启动进程监控 🔥
+                                            // 启动进程监控
                                             CallaRio.Models.ProcessManager.Instance.StartMonitoring(processes =>
                                             {
                                                 // 将进程列表转换为字符串
@@ -1695,7 +1690,7 @@ namespace CallaRio
                             }
                         }
 
-                        // ⚡⚡ 超优先级：立即停止加速功能
+                        // 立即停止加速功能
                         // 重置加速状态机
                         Application.Current.Dispatcher.Invoke(() =>
                         {
@@ -1715,7 +1710,7 @@ namespace CallaRio
 
                         AccelerateTimer.Instance.Stop();
 
-                        // ⚡⚡ 立即且最高优先级执行UI重置
+                        // 以最高优先级执行UI重置
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             // 重置加速按钮UI
@@ -2149,19 +2144,17 @@ namespace CallaRio
         {
             try
             {
-                // 🔥 优先级标记：加速失效是最高优先级的问题 🔥
-
                 // 在UI线程中执行所有操作
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    // ⚡ 立即执行关键操作 ⚡
+                    // 立即执行关键操作
                     var mainWindow = Application.Current.Windows.OfType<MainWindow>().FirstOrDefault();
                     if (mainWindow != null)
                     {
                         // 停止进度条动画
                         mainWindow.StopProgressTimer();
 
-                        // ⚡ 重置加速状态机（最先执行）⚡
+                        // 重置加速状态机（最先执行）
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             GlobalData.Instance.AccelerationState = AccelerationState.NotStarted;
@@ -2179,7 +2172,7 @@ namespace CallaRio
                                     GlobalData.Instance.AccelerationTimer = null;
                                 }
 
-                                // 【重要调整】：当节点失效时，不停止计时功能
+                                // 当节点失效时，不停止计时功能
                                 // 仅停止加速动画和UI相关组件
 
                                 // 停止加速计时器UI部分
