@@ -22,7 +22,7 @@ namespace CallaRio
 {
     public partial class MainWindow : Window, INotifyPropertyChanged
     {
-        #region 窗口控制
+        #region 游戏启动
 
         private void LaunchGameButton_Click(object sender, RoutedEventArgs e)
         {

@@ -79,7 +79,7 @@ namespace CallaRio
         #endregion
 
 
-        #region 页面切换时的IP延迟检测相关---------------------
+        #region 加速进度条相关
         private System.Threading.Timer _progressBackgroundTimer; // 后台进度更新定时器
         private DateTime _progressStartTime; // 进度启动时间
         #endregion
