@@ -99,20 +99,20 @@ namespace CallaRio
             switch (button)
             {
                 case CustomMessageBoxButton.OK:
-                    msgBox.Button1.Content = "确定";
-                    // Only Button1 is reachable here, but the ✕ button and Escape still report
+                    msgBox.PositiveButton.Content = "确定";
+                    // Only PositiveButton is reachable here, but the ✕ button and Escape still report
                     // Cancel.
-                    msgBox.Button2.Visibility = Visibility.Collapsed;
+                    msgBox.NegativeButton.Visibility = Visibility.Collapsed;
                     break;
                 case CustomMessageBoxButton.OKCancel:
-                    msgBox.Button1.Content = "确定";
-                    msgBox.Button2.Content = "取消";
-                    msgBox.Button2.Visibility = Visibility.Visible;
+                    msgBox.PositiveButton.Content = "确定";
+                    msgBox.NegativeButton.Content = "取消";
+                    msgBox.NegativeButton.Visibility = Visibility.Visible;
                     break;
                 case CustomMessageBoxButton.YesNo:
-                    msgBox.Button1.Content = "是";
-                    msgBox.Button2.Content = "否";
-                    msgBox.Button2.Visibility = Visibility.Visible;
+                    msgBox.PositiveButton.Content = "是";
+                    msgBox.NegativeButton.Content = "否";
+                    msgBox.NegativeButton.Visibility = Visibility.Visible;
                     break;
             }
 
@@ -128,11 +128,11 @@ namespace CallaRio
             return msgBox.Result;
         }
 
-        private void Button1_Click(object sender, RoutedEventArgs e)
+        private void PositiveButton_Click(object sender, RoutedEventArgs e)
         {
             // The result comes from the label text, so these cases must match the labels set in
             // Show exactly. Any other label counts as OK.
-            switch (Button1.Content.ToString())
+            switch (PositiveButton.Content.ToString())
             {
                 case "确定":
                     Result = CustomMessageBoxResult.OK;
@@ -147,10 +147,10 @@ namespace CallaRio
             Close();
         }
 
-        private void Button2_Click(object sender, RoutedEventArgs e)
+        private void NegativeButton_Click(object sender, RoutedEventArgs e)
         {
-            // Same label matching as Button1. Any other label counts as Cancel.
-            switch (Button2.Content.ToString())
+            // Same label matching as PositiveButton. Any other label counts as Cancel.
+            switch (NegativeButton.Content.ToString())
             {
                 case "取消":
                     Result = CustomMessageBoxResult.Cancel;
