@@ -212,7 +212,7 @@ namespace CallaRio
                     // This line is reached even if the reorder above threw. Example:
                     // "Node1@GameX(Server2)". A node name containing "独享" sends only the node name
                     // with a different request code.
-                    string nodename = GlobalData.Instance.CurrentNodeName + "@" + GlobalData.Instance.CurrentGameName + "(" + GlobalData.Instance.CurrentServerName + ")";
+                    string nodeRequest = GlobalData.Instance.CurrentNodeName + "@" + GlobalData.Instance.CurrentGameName + "(" + GlobalData.Instance.CurrentServerName + ")";
                     // 检查当前节点是否包含"独享"
                     if (GlobalData.Instance.CurrentNodeName.Contains("独享"))
                     {
@@ -220,7 +220,7 @@ namespace CallaRio
                     }
                     else
                     {
-                        DllApi.SendRequest(3001, GlobalData.SecretKey, 5, 0, nodename, data, -1);
+                        DllApi.SendRequest(3001, GlobalData.SecretKey, 5, 0, nodeRequest, data, -1);
                     }
                     
                 }
