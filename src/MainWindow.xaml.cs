@@ -211,7 +211,7 @@ namespace CallaRio
                     Proxy = null      // 确保没有代理设置
                 };
 
-                // 创建HttpClient并配置ust关闭代理设置
+                // 创建HttpClient并配置关闭代理设置
                 using (var client = new HttpClient(handler))
                 {
                     // 5s超时

@@ -359,13 +359,12 @@ namespace CallaRio
                         LoginWindow.TriggerLoginSuccess(userInfo.PhoneNumber);
 
                         // 发送获取游戏列表请求
-                        var phonenumber = userInfo.PhoneNumber;
                         DllApi.SendRequest(
                             3001,
                             GlobalData.SecretKey,
                             functionId: 9,
                             isEncrypted: 0,
-                            jsonData: phonenumber,
+                            jsonData: userInfo.PhoneNumber,
                             binaryData: null,
                             binaryDataLength: -1
                         );
@@ -708,8 +707,7 @@ namespace CallaRio
                     string gameBj = gameInfo?.game_bj?.ToString();
 
                     // 更新GlobalData中的游戏路径
-                    string gamePath = gameInfo?.game_path?.ToString() ?? "";
-                    GlobalData.Instance.GamePath = gamePath;
+                    GlobalData.Instance.GamePath = gameInfo?.game_path?.ToString() ?? "";
 
                     // 更新顶部横幅显示，只要不为空就显示
                     Application.Current.Dispatcher.Invoke(() =>
