@@ -100,8 +100,8 @@ namespace CallaRio
             {
                 case CustomMessageBoxButton.OK:
                     msgBox.PositiveButton.Content = "确定";
-                    // Only PositiveButton is reachable here, but the ✕ button and Escape still report
-                    // Cancel.
+                    // Only PositiveButton is reachable here, but the ✕ button and Escape still
+                    // report Cancel.
                     msgBox.NegativeButton.Visibility = Visibility.Collapsed;
                     break;
                 case CustomMessageBoxButton.OKCancel:
